@@ -7,9 +7,7 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class HeaderAttribute : Attribute
     {
-        public HeaderAttribute(string header) => this.header = header;
-
-        public string header { get; }
+        public HeaderAttribute(string header) { }
     }
 
     public enum TextAnchor { MiddleCenter }
