@@ -16,14 +16,8 @@ namespace UnityEngine
 
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
-            this.width = width;
-            this.height = height;
             pixels = new Color[width * height];
         }
-
-        public int width { get; }
-
-        public int height { get; }
 
         public FilterMode filterMode { get; set; }
 
