@@ -9,7 +9,7 @@ public class AttackSlotManager : MonoBehaviour
 
     public event Action<List<LevelUpChoice>> OnLevelUpChoicesReady;
 
-    public int activeAttackSlots = 3;
+    public int activeAttackSlots = 2;
     public int activePerkSlots = 2;
 
     private readonly Dictionary<int, BaseAttack> attacksBySlot = new Dictionary<int, BaseAttack>();

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 using Xunit;
 
 public class LevelUpUITests : SceneTest
@@ -186,17 +187,27 @@ public class LevelUpUITests : SceneTest
     [Fact]
     public void HoldingShiftSWithEverySlotFilledSkipsForBonusXPThatQueuesTheNextLevel()
     {
-        FillEverySlot();
-        ExperienceSystem.Instance.AddXPDirect(100);
-        ExperienceSystem.Instance.AddXPDirect(180);
+        var xp = ExperienceSystem.Instance;
+        KeyControl[] keys = { Keyboard.current.digit1Key, Keyboard.current.digit2Key, Keyboard.current.digit3Key };
+        for (int i = 0; i < 10; i++)
+        {
+            xp.AddXPDirect(xp.XPRequiredForNextLevel);
+            if (SkipShown) break;
+            KeyControl key = keys[System.Math.Max(0, rolled.FindIndex(c => c.choiceType == LevelUpChoiceType.NewSkill))];
+            key.isPressed = true;
+            Run(1.55f);
+            key.isPressed = false;
+        }
         Assert.True(SkipShown);
+        int level = xp.CurrentLevel;
+        xp.AddXPDirect(xp.XPRequiredForNextLevel * 9 / 10);
         Keyboard.current.leftShiftKey.isPressed = true;
         Keyboard.current.sKey.isPressed = true;
         Run(1.4f);
-        Assert.Equal("LEVEL 2!", Program.ScreenText("Title"));
+        Assert.Equal($"LEVEL {level}!", Program.ScreenText("Title"));
         Run(0.15f);
-        Assert.Equal("LEVEL 3!", Program.ScreenText("Title"));
-        Assert.Equal(1, PlayerStats.Instance.FavorXP);
+        Assert.Equal($"LEVEL {level + 1}!", Program.ScreenText("Title"));
+        Assert.Equal(level - 1, PlayerStats.Instance.FavorXP);
         Assert.Equal(0f, Time.timeScale);
     }
 
@@ -242,7 +253,6 @@ public class LevelUpUITests : SceneTest
     [Fact]
     public void RollOffersASingleSkipCardWhenEverythingIsAtItsCap()
     {
-        AttackSlotManager.Instance.activeAttackSlots = 2;
         FillEverySlot();
         AttackSlotManager.Instance.GetAttackInSlot(0).level = BaseAttack.MAX_LEVEL;
         AttackSlotManager.Instance.GetAttackInSlot(1).level = BaseAttack.MAX_LEVEL;

@@ -31,26 +31,21 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite();
     }
 
     public class Font : Object { }
 
     public class AudioClip : Object { }
 
-    // The sound device: it plays nothing, and keeps the last clip and volume so a run can show them.
+    // The sound device: it plays nothing, and keeps the last clip so a run can show it.
     public class AudioSource : Component
     {
         public AudioClip lastClip { get; private set; }
 
-        public float lastVolume { get; private set; }
-
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             lastClip = clip;
-            lastVolume = volumeScale;
         }
     }
 
