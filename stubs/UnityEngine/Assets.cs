@@ -8,24 +8,19 @@ namespace UnityEngine
 
     public enum TextureWrapMode { Clamp }
 
+    // Nothing draws here, so a texture keeps no pixels.
     public class Texture2D : Object
     {
-        private Color[] pixels;
+        public Texture2D(int width, int height) { }
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
-        {
-            pixels = new Color[width * height];
-        }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { }
 
         public FilterMode filterMode { get; set; }
 
         public TextureWrapMode wrapMode { get; set; }
 
-        public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
+        public void SetPixels(Color[] colors) { }
 
-        // Unity uploads the pixels to the GPU here; there is no GPU.
         public void Apply() { }
     }
 
