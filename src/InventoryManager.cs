@@ -410,6 +410,9 @@ public bool EquipBag(ShopItemType type) {
     if (GetInventoryCount(type) < 1) return false;
 
     ShopItemType old = GetBagSlot();
+    // Re-equipping the bag that is already equipped changes nothing: its slots stay, and so does
+    // any spare copy in the backpack.
+    if (old == type) return true;
     // The outgoing bag's active slots are parked before RestoreSlotsFrom runs. In the other order,
     // the incoming bag's contents would overwrite the outgoing bag's items in the shared bag_{i}
     // keys.
@@ -420,7 +423,6 @@ public bool EquipBag(ShopItemType type) {
         AddToInventory(old, 1);
     }
     // The outgoing bag is returned to the backpack before the incoming one is removed.
-    // Re-equipping the same type skips the stash.
     if (!RemoveFromInventory(type, 1)) return false;
 
     PlayerPrefs.SetString(BAG_KEY, type.ToString());
@@ -503,11 +505,13 @@ public int TakeFromStoredBagSlot(ShopItemType bagType, int slot) {
     ShopItemType t = GetBagTierSlotType(bagType, slot);
     int c = GetBagTierSlotCount(bagType, slot);
     if (t == ShopItemType.Empty || c <= 0) return 0;
-    // The whole stack is returned in one call, and the slot is cleared. The return value is the
-    // count that was cleared from the slot.
+    // The stack is returned in one call, up to the backpack's per-type cap, and what doesn't fit
+    // stays in the slot. The return value is the count that was taken from the slot.
+    int before = GetInventoryCount(t);
     AddToInventory(t, c);
-    SetBagTierSlot(bagType, slot, ShopItemType.Empty, 0);
-    return c;
+    int moved = GetInventoryCount(t) - before;
+    SetBagTierSlot(bagType, slot, t, c - moved);
+    return moved;
 }
 
 // Park the active slot prefs (bag_{i}/bagCount_{i}) under the outgoing bag's per-tier keys
@@ -687,8 +691,14 @@ public bool UnequipFromBag(int slotIndex) {
     int count = GetBagSlotCount(slotIndex);
     if (type == ShopItemType.Empty || count <= 0) return false;
 
-    AddToInventory(type, count);
-    ClearBagSlot(slotIndex);
+    // Only what fits under the backpack's per-type cap leaves the slot; the rest stays in it.
+    int before = GetInventoryCount(type);
+    if (!AddToInventory(type, count)) return false;
+    int left = count - (GetInventoryCount(type) - before);
+    if (left > 0) {
+        PlayerPrefs.SetInt($"bagCount_{slotIndex}", left);
+        PlayerPrefs.Save();
+    } else ClearBagSlot(slotIndex);
     SFXManager.Instance?.Play(SFXType.Equip, 0.45f);
     SaveBagToServer();
     return true;

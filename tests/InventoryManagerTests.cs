@@ -216,6 +216,11 @@ public class InventoryManagerTests : SceneTest
         Assert.Equal(3, Inventory.GetBagSlotCount(0));
         Assert.Equal(0, Inventory.GetBagTierSlotCount(ShopItemType.StarterBag, 0));
         Assert.Equal(1, Inventory.GetInventoryCount(ShopItemType.BagTier2));
+
+        Inventory.AddToInventory(ShopItemType.StarterBag, 1);
+        Assert.True(Inventory.EquipBag(ShopItemType.StarterBag));
+        Assert.Equal(3, Inventory.GetBagSlotCount(0));
+        Assert.Equal(1, Inventory.GetInventoryCount(ShopItemType.StarterBag));
     }
 
     [Fact]
@@ -229,7 +234,11 @@ public class InventoryManagerTests : SceneTest
         Assert.Equal(1, Inventory.GetBagTierSlotCount(ShopItemType.BagTier2, 1));
         Assert.False(Inventory.AddToStoredBag(ShopItemType.BagTier2, ShopItemType.PureWater));
 
-        Assert.Equal(5, Inventory.TakeFromStoredBagSlot(ShopItemType.BagTier2, 0));
+        GameBalanceConfig.Instance.inventoryMaxPerType = 4;
+        Assert.Equal(3, Inventory.TakeFromStoredBagSlot(ShopItemType.BagTier2, 0));
+        Assert.Equal(2, Inventory.GetBagTierSlotCount(ShopItemType.BagTier2, 0));
+        GameBalanceConfig.Instance.inventoryMaxPerType = 99;
+        Assert.Equal(2, Inventory.TakeFromStoredBagSlot(ShopItemType.BagTier2, 0));
         Assert.Equal(0, Inventory.TakeFromStoredBagSlot(ShopItemType.BagTier2, 0));
         Assert.Equal(6, Inventory.GetInventoryCount(Potion));
     }
@@ -248,6 +257,12 @@ public class InventoryManagerTests : SceneTest
         Assert.False(Inventory.EquipToBag(0, Potion, 1));
         Assert.False(Inventory.EquipToBag(1, Potion, 1));
 
+        GameBalanceConfig.Instance.inventoryMaxPerType = 8;
+        Assert.True(Inventory.UnequipFromBag(0));
+        Assert.Equal(2, Inventory.GetBagSlotCount(0));
+        Assert.False(Inventory.UnequipFromBag(0));
+        Assert.Equal(2, Inventory.GetBagSlotCount(0));
+        GameBalanceConfig.Instance.inventoryMaxPerType = 99;
         Assert.True(Inventory.UnequipFromBag(0));
         Assert.Equal(10, Inventory.GetInventoryCount(Potion));
         Assert.False(Inventory.UnequipFromBag(0));
