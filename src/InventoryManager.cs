@@ -537,7 +537,7 @@ void RestoreSlotsFrom(ShopItemType bagType) {
     for (int i = 0; i < capacity; i++) {
         ShopItemType t = GetBagTierSlotType(bagType, i);
         int c = GetBagTierSlotCount(bagType, i);
-        PlayerPrefs.SetString($"bag_{i}", t == ShopItemType.Empty ? ShopItemType.Empty.ToString() : t.ToString());
+        PlayerPrefs.SetString($"bag_{i}", t.ToString());
         PlayerPrefs.SetInt($"bagCount_{i}", c);
         // Clear the per-tier copy now that the active prefs hold this data.
         PlayerPrefs.SetString(TierKey(bagType, i), ShopItemType.Empty.ToString());
@@ -608,7 +608,7 @@ public bool UnequipPet() {
 }
 
 public void SetPetSlotFromServer(ShopItemType type) {
-    PlayerPrefs.SetString(PET_KEY, type == ShopItemType.Empty ? ShopItemType.Empty.ToString() : type.ToString());
+    PlayerPrefs.SetString(PET_KEY, type.ToString());
     PlayerPrefs.Save();
 }
 
@@ -727,7 +727,7 @@ public string SerializeBagLayout() {
     for (int i = 0; i < slotCount; i++) {
         ShopItemType t = GetBagSlotType(i);
         dto.slots[i] = new BagSlotDto {
-            type  = t == ShopItemType.Empty ? ShopItemType.Empty.ToString() : t.ToString(),
+            type  = t.ToString(),
             count = GetBagSlotCount(i),
         };
     }
