@@ -715,8 +715,8 @@ public class LevelUpUI : MonoBehaviour
     Color glowColor = isSkip ? new Color(0.42f, 0.44f, 0.52f) : tier.glow;
 
     // Card name — strip any leaked level suffix (e.g. "IceArc → Lv 2")
-    string titleText = CleanTitle(choice.displayName);
-    cardTitles[index].text = titleText;
+    string cardTitle = CleanTitle(choice.displayName);
+    cardTitles[index].text = cardTitle;
     cardDescriptions[index].text = choice.description;
 
     // Stats preview — strip level prefix like "Lv2/10 | NEW | Dmg 25"
@@ -752,7 +752,7 @@ public class LevelUpUI : MonoBehaviour
     else if (choice.isWeaponSwap) subtitleText = "PHYSICAL WEAPON";
     else subtitleText = SpaceCaps(choice.attackType.ToString()); // "FireProjectile" → "FIRE PROJECTILE"
     // Never echo the title (e.g. swap weapons reuse the attack's display name)
-    if (!string.IsNullOrEmpty(subtitleText) && subtitleText.Equals(titleText, StringComparison.OrdinalIgnoreCase))
+    if (!string.IsNullOrEmpty(subtitleText) && subtitleText.Equals(cardTitle, StringComparison.OrdinalIgnoreCase))
         subtitleText = "";
     cardSubtitles[index].text = subtitleText;
 
