@@ -521,14 +521,14 @@ void StashActiveSlotsInto(ShopItemType bagType) {
     // Empty after being copied.
     int capacity = GetBagInternalSlots(bagType);
     for (int i = 0; i < capacity; i++) {
-        string activeType = $"bag_{i}";
-        string activeCount = $"bagCount_{i}";
-        string tt = PlayerPrefs.GetString(activeType, ShopItemType.Empty.ToString());
-        int ct = PlayerPrefs.GetInt(activeCount, 0);
-        PlayerPrefs.SetString(TierKey(bagType, i), tt);
-        PlayerPrefs.SetInt(TierCountKey(bagType, i), ct);
-        PlayerPrefs.SetString(activeType, ShopItemType.Empty.ToString());
-        PlayerPrefs.SetInt(activeCount, 0);
+        string activeTypeKey = $"bag_{i}";
+        string activeCountKey = $"bagCount_{i}";
+        string slotType = PlayerPrefs.GetString(activeTypeKey, ShopItemType.Empty.ToString());
+        int slotCount = PlayerPrefs.GetInt(activeCountKey, 0);
+        PlayerPrefs.SetString(TierKey(bagType, i), slotType);
+        PlayerPrefs.SetInt(TierCountKey(bagType, i), slotCount);
+        PlayerPrefs.SetString(activeTypeKey, ShopItemType.Empty.ToString());
+        PlayerPrefs.SetInt(activeCountKey, 0);
     }
 }
 
