@@ -416,7 +416,7 @@ public bool EquipBag(ShopItemType type) {
     // The outgoing bag's active slots are parked before RestoreSlotsFrom runs. In the other order,
     // the incoming bag's contents would overwrite the outgoing bag's items in the shared bag_{i}
     // keys.
-    if (old != ShopItemType.Empty && old != type) {
+    if (old != ShopItemType.Empty) {
         // Park the active slot contents under the outgoing bag's per-tier keys, then return
         // the outgoing bag to the backpack.
         StashActiveSlotsInto(old);
